@@ -1,3 +1,5 @@
+using System.Drawing;
+using System.Windows.Forms;
 using GenerateurLicence.Data;
 using GenerateurLicence.Licensing;
 using GenerateurLicence.UI;

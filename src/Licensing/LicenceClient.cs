@@ -35,6 +35,11 @@ public class LicenceClient
 {
     private const string ApplicationCode = "GLLF";
 
+    /// <summary>Adresse du serveur GLLF : la variable d'environnement GLLF_URL si elle est définie,
+    /// sinon l'adresse par défaut des clients.</summary>
+    public static string UrlServeur =>
+        Environment.GetEnvironmentVariable("GLLF_URL") is { Length: > 0 } url ? url : "https://licence.example";
+
     private readonly string _urlBase;
     private readonly HttpClient _http;
 

@@ -11,7 +11,7 @@ public static class LicenceGate
 
         // Tentative automatique avec le dernier email/mot de passe mémorisé. Un échec bascule sur le
         // formulaire manuel ci-dessous, avec l'email pré-rempli.
-        var client = new LicenceClient();
+        var client = new LicenceClient(LicenceClient.UrlServeur);
         if (settings.EstRenseigne)
         {
             // Blocks the startup thread on the async call; with a 15-second client timeout, an

@@ -1,7 +1,9 @@
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Windows.Forms;
 using GenerateurLicence.Security;
 
 namespace GenerateurLicence.Licensing;

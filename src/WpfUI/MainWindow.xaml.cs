@@ -477,6 +477,8 @@ public partial class MainWindow : Window
     {
         var colonnesConnues = BaseTraitements.Tous.ToArray();
         var win = new BaseClientsWindow(_baseStore, _verifiedEmailsStore, colonnesConnues) { Owner = this };
+        // The window saves its own copy of the base: the cache is dropped, as after an import.
+        win.Closed += (s, a) => _baseRecords = null;
         if (win.ShowDialog() == true && win.SelectedForNewLicense != null)
             PreRemplirPourNouvelleLicence(win.SelectedForNewLicense);
     }

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace GenerateurLicence.WpfUI;
+
+public partial class App : Application
+{
+}
