@@ -35,7 +35,7 @@ public static class Program
 
         var main = new MainWindow(keyStore, new CustomerBaseStore(client), new EmailSettingsStore(client),
             new DemandeurListStore(client), new ImapSettingsStore(client), new PendingRequestsStore(client),
-            new VerifiedEmailsStore(client), client, login.MasterKey, login.IsAdmin, login.Username);
+            new VerifiedEmailsStore(client), client, users, login.MasterKey, login.IsAdmin, login.Username);
         app.MainWindow = main;
         app.ShutdownMode = ShutdownMode.OnMainWindowClose;
         app.Run(main);

@@ -25,6 +25,7 @@ public partial class MainWindow : Window
     private readonly PendingRequestsStore _pendingStore;
     private readonly VerifiedEmailsStore _verifiedEmailsStore;
     private readonly GllfDonneeClient _gllfClient;
+    private readonly UserStore _userStore;
     private readonly byte[] _masterKey;
     private readonly bool _isAdmin;
     private readonly string _username;
@@ -39,7 +40,7 @@ public partial class MainWindow : Window
 
     public MainWindow(PrivateKeyStore keyStore, CustomerBaseStore baseStore, EmailSettingsStore emailStore,
         DemandeurListStore demandeurStore, ImapSettingsStore imapStore, PendingRequestsStore pendingStore,
-        VerifiedEmailsStore verifiedEmailsStore, GllfDonneeClient gllfClient, byte[] masterKey, bool isAdmin, string username)
+        VerifiedEmailsStore verifiedEmailsStore, GllfDonneeClient gllfClient, UserStore userStore, byte[] masterKey, bool isAdmin, string username)
     {
         InitializeComponent();
 
@@ -51,6 +52,7 @@ public partial class MainWindow : Window
         _pendingStore = pendingStore;
         _verifiedEmailsStore = verifiedEmailsStore;
         _gllfClient = gllfClient;
+        _userStore = userStore;
         _applications = ApplicationsFixes();
         _masterKey = masterKey;
         _isAdmin = isAdmin;
@@ -475,7 +477,7 @@ public partial class MainWindow : Window
 
     private void OpenBaseClients_Click(object sender, RoutedEventArgs e)
     {
-        var colonnesConnues = BaseTraitements.Tous.ToArray();
+        var colonnesConnues = BaseTraitements.Tous.Where(t => _userStore.PeutEffectuerTraitementBase(_username, _isAdmin, t.Code)).ToArray();
         var win = new BaseClientsWindow(_baseStore, _verifiedEmailsStore, colonnesConnues) { Owner = this };
         // The window saves its own copy of the base: the cache is dropped, as after an import.
         win.Closed += (s, a) => _baseRecords = null;
@@ -616,7 +618,8 @@ public partial class MainWindow : Window
         AfficherChipsOptions(appDef);
     }
 
-    private List<ApplicationDefinition> ApplicationsAutoriseesPourUtilisateur() => _applications;
+    private List<ApplicationDefinition> ApplicationsAutoriseesPourUtilisateur() =>
+        _applications.Where(a => _userStore.PeutGenererPour(_username, _isAdmin, a.Code)).ToList();
 
     private void RemplirComboApplications()
     {
@@ -635,6 +638,12 @@ public partial class MainWindow : Window
     private void OpenImapSettings_Click(object sender, RoutedEventArgs e)
     {
         var win = new ImapSettingsWindow(_imapStore) { Owner = this };
+        win.ShowDialog();
+    }
+
+    private void OpenUsers_Click(object sender, RoutedEventArgs e)
+    {
+        var win = new UsersWindow(_userStore, _masterKey, _applications) { Owner = this };
         win.ShowDialog();
     }
 
