@@ -93,33 +93,28 @@ public partial class UsersWindow : Window
         TxtLongueurMinimale.Text = _store.LongueurMinimaleMotDePasse.ToString();
     }
 
-    private void BtnApplications_Click(object sender, RoutedEventArgs e)
-    {
-        if (Grid.SelectedItem is not UserRecord user)
-        {
-            Informer("Sélectionnez un utilisateur.");
-            return;
-        }
-        var win = new UserRightsWindow("Applications de " + user.Username,
-            "Applications pour lesquelles cet utilisateur peut générer une licence (un administrateur a accès à tout).",
-            "Aucune application n'est définie.",
-            _applications.Select(a => (a.Code, a.Nom)).ToArray(), _store.GetApplicationsAutorisees(user.Username)) { Owner = this };
-        if (win.ShowDialog() == true)
-            _store.SetApplicationsAutorisees(user.Username, win.CodesSelectionnes);
-    }
+    private void BtnApplications_Click(object sender, RoutedEventArgs e) =>
+        ModifierDroits("Applications", "Applications pour lesquelles cet utilisateur peut générer une licence",
+            "Aucune application n'est définie.", _applications.Select(a => (a.Code, a.Nom)).ToArray(),
+            _store.GetApplicationsAutorisees, _store.SetApplicationsAutorisees);
 
-    private void BtnTraitements_Click(object sender, RoutedEventArgs e)
+    private void BtnTraitements_Click(object sender, RoutedEventArgs e) =>
+        ModifierDroits("Traitements", "Traitements de la base clients que cet utilisateur peut effectuer",
+            "Aucun traitement n'est défini.", BaseTraitements.Tous,
+            _store.GetTraitementsBaseAutorises, _store.SetTraitementsBaseAutorises);
+
+    /// <summary>Coche les droits de l'utilisateur sélectionné et les enregistre sur Enregistrer.</summary>
+    private void ModifierDroits(string titre, string sousTitre, string texteSiVide, (string Code, string Texte)[] items,
+        Func<string, List<string>> lire, Action<string, List<string>> enregistrer)
     {
         if (Grid.SelectedItem is not UserRecord user)
         {
             Informer("Sélectionnez un utilisateur.");
             return;
         }
-        var win = new UserRightsWindow("Traitements de " + user.Username,
-            "Traitements de la base clients que cet utilisateur peut effectuer (un administrateur a accès à tout).",
-            "Aucun traitement n'est défini.",
-            BaseTraitements.Tous, _store.GetTraitementsBaseAutorises(user.Username)) { Owner = this };
+        var win = new UserRightsWindow(titre + " de " + user.Username, sousTitre + " (un administrateur a accès à tout).",
+            texteSiVide, items, lire(user.Username)) { Owner = this };
         if (win.ShowDialog() == true)
-            _store.SetTraitementsBaseAutorises(user.Username, win.CodesSelectionnes);
+            enregistrer(user.Username, win.CodesSelectionnes);
     }
 }
