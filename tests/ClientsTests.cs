@@ -1,5 +1,3 @@
-using System.Net.Sockets;
-using System.Net;
 using GenerateurLicence.Licensing;
 
 namespace GenerateurLicence.Tests;
@@ -11,14 +9,7 @@ public class ClientsTests : IClassFixture<ServeurGllf>
     public ClientsTests(ServeurGllf serveur) => _serveur = serveur;
 
     /// <summary>An address on this machine where nothing listens.</summary>
-    private static string AdresseSansServeur()
-    {
-        var ecoute = new TcpListener(IPAddress.Loopback, 0);
-        ecoute.Start();
-        var port = ((IPEndPoint)ecoute.LocalEndpoint).Port;
-        ecoute.Stop();
-        return $"http://127.0.0.1:{port}";
-    }
+    private static string AdresseSansServeur() => $"http://127.0.0.1:{ServeurGllf.PortLibre()}";
 
     [Fact]
     public async Task Connexion_RefuseeParLeServeur()

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using GenerateurLicence.Data;
 using GenerateurLicence.Licensing;
 using netDumbster.smtp;
@@ -14,10 +12,7 @@ public sealed class EmailNotifierTests : IDisposable
 
     public EmailNotifierTests()
     {
-        var ecoute = new TcpListener(IPAddress.Loopback, 0);
-        ecoute.Start();
-        _port = ((IPEndPoint)ecoute.LocalEndpoint).Port;
-        ecoute.Stop();
+        _port = ServeurGllf.PortLibre();
         _smtp = SimpleSmtpServer.Start(_port);
     }
 

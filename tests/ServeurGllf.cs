@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using GenerateurLicence.Licensing;
 using Microsoft.AspNetCore.Builder;
 
@@ -15,6 +17,16 @@ public sealed class ServeurGllf : IAsyncLifetime
         _app = GllfServer.Program.Creer(new[] { "--urls", "http://127.0.0.1:0" });
         await _app.StartAsync();
         Url = _app.Urls.First();
+    }
+
+    /// <summary>A loopback port where nothing listens, found by binding to port 0.</summary>
+    public static int PortLibre()
+    {
+        var ecoute = new TcpListener(IPAddress.Loopback, 0);
+        ecoute.Start();
+        var port = ((IPEndPoint)ecoute.LocalEndpoint).Port;
+        ecoute.Stop();
+        return port;
     }
 
     public async Task DisposeAsync()
