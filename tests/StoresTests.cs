@@ -69,6 +69,12 @@ public class StoresTests : IClassFixture<ServeurGllf>
         Assert.Equal(("PC-7", "42", true, "J1"), (relue.MachineId, relue.MessageUid, relue.EmailConfirme, relue.JetonControle));
         Assert.Equal("10", relue.OptionsChoisies["CONSOLIDATION"]);
         Assert.False(relue.CoordonneesDivergentes);
+
+        // One entry with a date in another format: the load fails instead of handing back an
+        // empty list that the next save would store over every request.
+        var illisible = "[{\"MachineId\":\"PC-8\"},{\"MachineId\":\"PC-9\",\"ReceivedAt\":\"14/12/2026\"}]";
+        await _serveur.Client.DefinirAsync("PendingRequests", illisible);
+        await Assert.ThrowsAsync<InvalidDataException>(store.LoadAsync);
     }
 
     [Fact]

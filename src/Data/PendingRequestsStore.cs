@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Text.Json;
 using System.Threading.Tasks;
 using GenerateurLicence.Licensing;
@@ -45,15 +46,15 @@ public class PendingRequestsStore
     public PendingRequestsStore(GllfDonneeClient client) => _client = client;
 
     /// <summary>
-    /// One malformed entry makes the whole list load as empty, and a SaveAsync that follows would
-    /// then overwrite every stored request with that empty list.
+    /// One malformed entry makes the load fail with InvalidDataException rather than return an
+    /// empty list, which a SaveAsync that follows would store over every request.
     /// </summary>
     public async Task<List<PendingLicenseRequest>> LoadAsync()
     {
         var json = await _client.ObtenirAsync(Cle);
         if (string.IsNullOrEmpty(json)) return new List<PendingLicenseRequest>();
         try { return JsonSerializer.Deserialize<List<PendingLicenseRequest>>(json) ?? new List<PendingLicenseRequest>(); }
-        catch { return new List<PendingLicenseRequest>(); }
+        catch (JsonException ex) { throw new InvalidDataException("Liste des demandes en attente illisible : " + ex.Message, ex); }
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -25,7 +26,7 @@ public class VerifiedEmailsStore
         var json = await _client.ObtenirAsync(Cle);
         if (string.IsNullOrEmpty(json)) return new List<VerifiedEmail>();
         try { return JsonSerializer.Deserialize<List<VerifiedEmail>>(json) ?? new List<VerifiedEmail>(); }
-        catch { return new List<VerifiedEmail>(); }
+        catch (JsonException ex) { throw new InvalidDataException("Liste des adresses vérifiées illisible : " + ex.Message, ex); }
     }
 
     public Task SaveAsync(List<VerifiedEmail> emails)

@@ -116,7 +116,7 @@ public static class EmailNotifier
                   + "Importez-le depuis l'application concernée pour l'activer.\n\n"
                   + "Ceci est un message automatique.";
 
-            var message = new MailMessage(settings.ImapUser, destinataire)
+            using var message = new MailMessage(settings.ImapUser, destinataire)
             {
                 Subject = string.IsNullOrWhiteSpace(client) ? "Votre licence TelvoMex" : "Votre licence TelvoMex — " + client,
                 Body = body,

@@ -84,6 +84,8 @@ public partial class MainWindow : Window
         Loaded += async (s, e) =>
         {
             LoadPrivateKey();
+            if (_rsa is null)
+                return;
             await RefreshDemandeurComboAsync();
             await UpdatePendingButtonLabelAsync();
             _badgeRefreshTimer.Start();
@@ -667,7 +669,10 @@ public partial class MainWindow : Window
 
     private async System.Threading.Tasks.Task UpdatePendingButtonLabelAsync()
     {
-        var pending = await _pendingStore.LoadAsync();
+        List<PendingLicenseRequest> pending;
+        // An unreadable list leaves the label as it is; opening the requests shows the error.
+        try { pending = await _pendingStore.LoadAsync(); }
+        catch (InvalidDataException) { return; }
         MenuItemDemandesRecues.Header = pending.Count > 0 ? $"Demandes reçues ({pending.Count})" : "Demandes reçues (0)";
         MenuItemDemandesRecues.Foreground = pending.Count > 0 ? ThemeWpf.OrangeDarkBrush : System.Windows.Media.Brushes.White;
     }
@@ -686,7 +691,13 @@ public partial class MainWindow : Window
         if (_rsa is null)
             return;
 
-        var pending = await _pendingStore.LoadAsync();
+        List<PendingLicenseRequest> pending;
+        try { pending = await _pendingStore.LoadAsync(); }
+        catch (InvalidDataException ex)
+        {
+            MessageBox.Show(this, ex.Message, "Erreur", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
         await CalculerCoordonneesDivergentesAsync(pending);
 
         var frm = new PendingRequestsWindow(pending, ApplicationsAutoriseesPourUtilisateur(), async () =>

@@ -1,4 +1,5 @@
 using System.Windows;
+using System.IO;
 using GenerateurLicence.Data;
 
 namespace GenerateurLicence.WpfUI;
@@ -18,7 +19,12 @@ public partial class VerifiedEmailsWindow : Window
 
     private async Task RechargerAsync()
     {
-        _emails = await _store.LoadAsync();
+        try { _emails = await _store.LoadAsync(); }
+        catch (InvalidDataException ex)
+        {
+            MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
         Grid.ItemsSource = _emails;
     }
 
