@@ -44,7 +44,7 @@ public static class EmailNotifier
         {
             // With no SMTP user, the current Windows account's network credentials are sent, which
             // lets a relay authenticate by domain login.
-            using var client2 = new SmtpClient(settings.SmtpHost, settings.SmtpPort)
+            using var smtp = new SmtpClient(settings.SmtpHost, settings.SmtpPort)
             {
                 EnableSsl = settings.UseSsl,
                 Credentials = string.IsNullOrEmpty(settings.SmtpUser)
@@ -66,7 +66,7 @@ public static class EmailNotifier
             };
             // Send is synchronous and blocks the calling thread until the server answers or the
             // SmtpClient timeout elapses.
-            client2.Send(message);
+            smtp.Send(message);
             return true;
         }
         catch
