@@ -45,7 +45,7 @@ public class OptionsSelectionForm : Form
             .Select(g => (Categorie: g.Key, Options: g.ToList()))
             .ToList();
 
-        int grilleLargeur = 3 * ColWidth;
+        int grilleLargeur = Cols * ColWidth;
         int hauteurGrille = Math.Min(
             MesurerHauteur(sansCategorie.Count, groupes.Select(g => g.Options.Count).ToList()),
             PanelMaxHeight);
