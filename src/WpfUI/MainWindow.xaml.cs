@@ -113,7 +113,7 @@ public partial class MainWindow : Window
             }
         };
 
-    private Win32WindowWrapper Owner => new(this);
+    private Win32WindowWrapper Owner32 => new(this);
 
     private async System.Threading.Tasks.Task RefreshDemandeurComboAsync()
     {
@@ -188,7 +188,7 @@ public partial class MainWindow : Window
         var appDef = _applicationsDisponibles[CboApplication.SelectedIndex];
 
         using var frm = new OptionsSelectionForm(appDef, _currentOptions);
-        if (frm.ShowDialog(Owner) == System.Windows.Forms.DialogResult.OK && frm.OptionsSelectionnees != null)
+        if (frm.ShowDialog(Owner32) == System.Windows.Forms.DialogResult.OK && frm.OptionsSelectionnees != null)
         {
             _currentOptions = frm.OptionsSelectionnees;
             AfficherChipsOptions(appDef);
@@ -366,7 +366,7 @@ public partial class MainWindow : Window
     /// The records are loaded once and cached. The import handlers set the cache to null so the
     /// next use reloads it. The method currently always returns true.
     /// </summary>
-    private async System.Threading.Tasks.Task<bool> EnsureBaseUnlockedAsync()
+    private async System.Threading.Tasks.Task<bool> EnsureBaseLoadedAsync()
     {
         if (_baseRecords != null)
             return true;
@@ -380,7 +380,7 @@ public partial class MainWindow : Window
     /// changer de mains/emplacement/propriétaire.</summary>
     private async System.Threading.Tasks.Task CalculerCoordonneesDivergentesAsync(IEnumerable<PendingLicenseRequest> requests)
     {
-        if (!await EnsureBaseUnlockedAsync() || _baseRecords == null)
+        if (!await EnsureBaseLoadedAsync() || _baseRecords == null)
             return;
         foreach (var r in requests)
         {
@@ -411,7 +411,7 @@ public partial class MainWindow : Window
         var now = DateTime.Now;
 
         {
-            if (await EnsureBaseUnlockedAsync() && _baseRecords != null)
+            if (await EnsureBaseLoadedAsync() && _baseRecords != null)
             {
                 // A record is keyed by serial number plus application code, ignoring case. If none
                 // exists, a new one is added to the cached list.
@@ -450,8 +450,8 @@ public partial class MainWindow : Window
                 // It is skipped if no key is loaded.
                 if (_rsa != null)
                 {
-                    var signatureB64 = LicenseSigner.Sign(_rsa, req);
-                    record.CodeDesinstallation = LicenseSigner.CalculerCodeDesinstallation(req, signatureB64);
+                    var signatureHex = LicenseSigner.Sign(_rsa, req);
+                    record.CodeDesinstallation = LicenseSigner.CalculerCodeDesinstallation(req, signatureHex);
                 }
 
                 // The whole list is saved after every single generation, including each item in a
@@ -479,8 +479,8 @@ public partial class MainWindow : Window
 
     private void OpenBaseClients_Click(object sender, RoutedEventArgs e)
     {
-        var colonnesConnues = BaseTraitements.Tous.Where(t => _userStore.PeutEffectuerTraitementBase(_username, _isAdmin, t.Code)).ToArray();
-        var win = new BaseClientsWindow(_baseStore, _verifiedEmailsStore, colonnesConnues) { Owner = this };
+        var traitementsAutorises = BaseTraitements.Tous.Where(t => _userStore.PeutEffectuerTraitementBase(_username, _isAdmin, t.Code)).ToArray();
+        var win = new BaseClientsWindow(_baseStore, _verifiedEmailsStore, traitementsAutorises) { Owner = this };
         // The window saves its own copy of the base: the cache is dropped, as after an import.
         win.Closed += (s, a) => _baseRecords = null;
         if (win.ShowDialog() == true && win.SelectedForNewLicense != null)
@@ -489,7 +489,7 @@ public partial class MainWindow : Window
 
     private async void OpenVerifierDesinstallation_Click(object sender, RoutedEventArgs e)
     {
-        if (!await EnsureBaseUnlockedAsync() || _baseRecords == null)
+        if (!await EnsureBaseLoadedAsync() || _baseRecords == null)
             return;
         var win = new VerifierDesinstallationWindow(_baseRecords, _baseStore) { Owner = this };
         win.ShowDialog();
@@ -783,7 +783,7 @@ public partial class MainWindow : Window
                     continue;
                 }
 
-                if (await EnsureBaseUnlockedAsync() && _baseRecords != null)
+                if (await EnsureBaseLoadedAsync() && _baseRecords != null)
                 {
                     var connue = _baseRecords.FirstOrDefault(r =>
                         r.NumeroSerie.Equals(demande.MachineId, StringComparison.OrdinalIgnoreCase)
