@@ -320,7 +320,7 @@ public partial class MainWindow : Window
 
         try
         {
-            LicenseSigner.WriteLicenseFile(cheminFichier, _rsa!, req);
+            LicenseSigner.WriteLicenseFile(cheminFichier, _rsa, req);
 
             if (envoyerParEmail)
             {
@@ -410,54 +410,52 @@ public partial class MainWindow : Window
     {
         var now = DateTime.Now;
 
+        if (await EnsureBaseLoadedAsync() && _baseRecords != null)
         {
-            if (await EnsureBaseLoadedAsync() && _baseRecords != null)
+            // A record is keyed by serial number plus application code, ignoring case. If none
+            // exists, a new one is added to the cached list.
+            var record = _baseRecords.FirstOrDefault(r =>
+                r.NumeroSerie.Equals(req.MachineId, StringComparison.OrdinalIgnoreCase) &&
+                r.ApplicationCode.Equals(req.ApplicationCode, StringComparison.OrdinalIgnoreCase));
+
+            if (record is null)
             {
-                // A record is keyed by serial number plus application code, ignoring case. If none
-                // exists, a new one is added to the cached list.
-                var record = _baseRecords.FirstOrDefault(r =>
-                    r.NumeroSerie.Equals(req.MachineId, StringComparison.OrdinalIgnoreCase) &&
-                    r.ApplicationCode.Equals(req.ApplicationCode, StringComparison.OrdinalIgnoreCase));
-
-                if (record is null)
+                record = new CustomerRecord
                 {
-                    record = new CustomerRecord
-                    {
-                        NumeroSerie = req.MachineId,
-                        ApplicationCode = req.ApplicationCode
-                    };
-                    _baseRecords.Add(record);
-                }
-
-                // Les coordonnées saisies dans l'onglet Licence priment sur celles déjà
-                // enregistrées : c'est aussi le chemin par lequel une prorogation peut
-                // accepter de nouvelles coordonnées (propriétaire/emplacement/poste
-                // changés par le client) plutôt que de figer les anciennes pour toujours.
-                if (!string.IsNullOrWhiteSpace(req.CustomerName)) record.Societe = req.CustomerName;
-                if (!string.IsNullOrWhiteSpace(req.CustomerEmail)) record.Email = req.CustomerEmail;
-                if (!string.IsNullOrWhiteSpace(req.CustomerTelephone)) record.Telephone = req.CustomerTelephone;
-                if (!string.IsNullOrWhiteSpace(req.CustomerVille)) record.Ville = req.CustomerVille;
-
-                // The record's dates are written as dd/MM/yyyy text. DLU is the licence expiry,
-                // and DateCreation is overwritten on every generation.
-                record.DLU = req.Expiry.ToString("dd/MM/yyyy");
-                record.TypeProduit = DescribeOptions(req.ApplicationCode, req.Options);
-                record.Demandeur = demandeur;
-                record.Operateur = _username;
-                record.DateCreation = now.ToString("dd/MM/yyyy");
-
-                // The signature is recomputed from the same request to derive the uninstall code.
-                // It is skipped if no key is loaded.
-                if (_rsa != null)
-                {
-                    var signatureHex = LicenseSigner.Sign(_rsa, req);
-                    record.CodeDesinstallation = LicenseSigner.CalculerCodeDesinstallation(req, signatureHex);
-                }
-
-                // The whole list is saved after every single generation, including each item in a
-                // batch.
-                await _baseStore.SaveRecordsAsync(_baseRecords);
+                    NumeroSerie = req.MachineId,
+                    ApplicationCode = req.ApplicationCode
+                };
+                _baseRecords.Add(record);
             }
+
+            // Les coordonnées saisies dans l'onglet Licence priment sur celles déjà
+            // enregistrées : c'est aussi le chemin par lequel une prorogation peut
+            // accepter de nouvelles coordonnées (propriétaire/emplacement/poste
+            // changés par le client) plutôt que de figer les anciennes pour toujours.
+            if (!string.IsNullOrWhiteSpace(req.CustomerName)) record.Societe = req.CustomerName;
+            if (!string.IsNullOrWhiteSpace(req.CustomerEmail)) record.Email = req.CustomerEmail;
+            if (!string.IsNullOrWhiteSpace(req.CustomerTelephone)) record.Telephone = req.CustomerTelephone;
+            if (!string.IsNullOrWhiteSpace(req.CustomerVille)) record.Ville = req.CustomerVille;
+
+            // The record's dates are written as dd/MM/yyyy text. DLU is the licence expiry,
+            // and DateCreation is overwritten on every generation.
+            record.DLU = req.Expiry.ToString("dd/MM/yyyy");
+            record.TypeProduit = DescribeOptions(req.ApplicationCode, req.Options);
+            record.Demandeur = demandeur;
+            record.Operateur = _username;
+            record.DateCreation = now.ToString("dd/MM/yyyy");
+
+            // The signature is recomputed from the same request to derive the uninstall code.
+            // It is skipped if no key is loaded.
+            if (_rsa != null)
+            {
+                var signatureHex = LicenseSigner.Sign(_rsa, req);
+                record.CodeDesinstallation = LicenseSigner.CalculerCodeDesinstallation(req, signatureHex);
+            }
+
+            // The whole list is saved after every single generation, including each item in a
+            // batch.
+            await _baseStore.SaveRecordsAsync(_baseRecords);
         }
 
         var emailSettings = await _emailStore.LoadAsync();
@@ -673,7 +671,7 @@ public partial class MainWindow : Window
         // An unreadable list leaves the label as it is; opening the requests shows the error.
         try { pending = await _pendingStore.LoadAsync(); }
         catch (InvalidDataException) { return; }
-        MenuItemDemandesRecues.Header = pending.Count > 0 ? $"Demandes reçues ({pending.Count})" : "Demandes reçues (0)";
+        MenuItemDemandesRecues.Header = $"Demandes reçues ({pending.Count})";
         MenuItemDemandesRecues.Foreground = pending.Count > 0 ? ThemeWpf.OrangeDarkBrush : System.Windows.Media.Brushes.White;
     }
 
@@ -821,7 +819,7 @@ public partial class MainWindow : Window
                 string cheminTemp = Path.Combine(Path.GetTempPath(), $"licence_{req.MachineId}_{Guid.NewGuid():N}.xdlic");
                 try
                 {
-                    LicenseSigner.WriteLicenseFile(cheminTemp, _rsa!, req);
+                    LicenseSigner.WriteLicenseFile(cheminTemp, _rsa, req);
 
                     var emailSettings = await _imapStore.LoadAsync();
                     // Successful sends are recorded under the automatic requester. A recording
